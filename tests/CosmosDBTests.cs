@@ -11,11 +11,11 @@ namespace Tests
     public class CosmosDBTests
     {
         // connect to an endpoint of this test's own, make the store and set the volume
-        private static CSharp.CosmosDB Open( string strEndpoint, string strVolumeId = "VOL001", int nConcurrentTransfers = 16, int nTransferBatchSize = 512 )
+        private static CSharp.CosmosDB Open( string strEndpoint, string strVolumeId = "VOL001", int nConcurrentTransfers = 16, int nTransferBatchSize = 512, int nThroughput = 0 )
         {
             CSharp.CosmosDB cosmos = new CSharp.CosmosDB( ) ;
             cosmos.Connect( "https://" + strEndpoint + ".localhost/", "key", nConcurrentTransfers, nTransferBatchSize ) ;
-            cosmos.CreateCollection( 0 ) ;
+            cosmos.CreateCollection( nThroughput ) ;
             cosmos.SetVolumeId( strVolumeId ) ;
             return( cosmos ) ;
         }
@@ -27,6 +27,12 @@ namespace Tests
             for( string strRecord = cosmos.GetRecord( ) ; strRecord != null ; strRecord = cosmos.GetRecord( ) )
                 listRecords.Add( JObject.Parse( strRecord ) ) ;
             return( listRecords ) ;
+        }
+
+        private static List<JObject> ReadChangeFeed( CSharp.CosmosDB cosmos )
+        {
+            cosmos.CreateChangeFeed( ) ;
+            return( ReadAll( cosmos ) ) ;
         }
 
         private static List<JObject> ReadFromBlock( CSharp.CosmosDB cosmos, UInt64 bnBlockNumber )
@@ -131,6 +137,47 @@ namespace Tests
 
             AddEachKind( cosmos, DateTime.FromFileTime( 0 ) ) ;
             Assert.Equal( new[] { 7UL, 8UL }, ReadFromBlock( cosmos, 6 ).Select( json => ( UInt64 )json["BlockNumber"] ) ) ;
+        }
+
+
+        [Fact]
+        public void CreateChangeFeed_ReadsEveryRecordOfEveryRangeOnce( )
+        {
+            // several ranges, two volumes, and batches smaller than a range holds
+            CSharp.CosmosDB reader = Open( "feed", nTransferBatchSize: 2, nThroughput: 40000 ) ;
+            foreach( string strVolumeId in new[] { "VOL001", "VOL002", "VOL003" } )
+            {
+                CSharp.CosmosDB writer = Open( "feed", strVolumeId ) ;
+                for( UInt64 bn = 1 ; bn <= 5 ; bn++ )
+                    writer.AddSyncRecord( bn, false, false, 0, 0 ) ;
+                writer.AwaitCompletion( ) ;
+            }
+
+            List<string> listRecords = ReadChangeFeed( reader ).Select( json => ( string )json["VolumeId"] + ":" + ( UInt64 )json["BlockNumber"] ).ToList( ) ;
+            Assert.Equal( 15, listRecords.Distinct( ).Count( ) ) ;
+            Assert.Equal( 15, listRecords.Count ) ;
+            Assert.Null( reader.GetRecord( ) ) ;
+        }
+
+
+        [Fact]
+        public void CreateChangeFeed_GivesOnlyWhatWasWrittenSince( )
+        {
+            CSharp.CosmosDB cosmos = Open( "since", nThroughput: 20000 ) ;
+            cosmos.AddSyncRecord( 1, false, false, 0, 0 ) ;
+            cosmos.UpdateVolumeCatalogueRecord( 1, false ) ;
+            cosmos.AwaitCompletion( ) ;
+            Assert.Equal( 2, ReadChangeFeed( cosmos ).Count ) ;
+
+            // with nothing new, nothing comes
+            cosmos.CreateChangeFeed( ) ;
+            Assert.Null( cosmos.GetRecord( ) ) ;
+
+            // a new record, and the replaced VolumeCatalogue again
+            cosmos.AddSyncRecord( 2, false, false, 0, 0 ) ;
+            cosmos.UpdateVolumeCatalogueRecord( 2, false ) ;
+            cosmos.AwaitCompletion( ) ;
+            Assert.Equal( new[] { "Sync:2", "VolumeCatalogue:2" }, ReadChangeFeed( cosmos ).Select( json => ( string )json["RecordType"] + ":" + ( UInt64 )json["BlockNumber"] ).OrderBy( str => str ) ) ;
         }
 
 
