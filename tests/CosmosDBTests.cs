@@ -246,6 +246,13 @@ namespace Tests
 
             JObject json = ReadFromBlock( cosmos, 0 ).Single( ) ;
             Assert.Equal( ( 20UL, true ), ( ( UInt64 )json["BlockNumber"], ( bool )json["Deleted"] ) ) ;
+
+            // two updates with none awaited between them keep one catalogue, at the later block
+            cosmos.SetVolumeId( "VOL002" ) ;
+            cosmos.UpdateVolumeCatalogueRecord( 30, false ) ;
+            cosmos.UpdateVolumeCatalogueRecord( 40, false ) ;
+            cosmos.AwaitCompletion( ) ;
+            Assert.Equal( 40UL, ( UInt64 )ReadFromBlock( cosmos, 0 ).Single( )["BlockNumber"] ) ;
         }
 
 

@@ -225,10 +225,10 @@ namespace CSharp
                 Records.CreateDirectory record = new Records.CreateDirectory( )
                 {
                     RecordType = "CreateDirectory", VolumeId = m_strVolumeId, BlockNumber = bnBlockNumber, KernelInterface = nKernelInterface,
-                    DirectoryName = strDirectoryName,
-                    CreationTime = timeCreation
+                    DirectoryName = strDirectoryName
                 } ;
 
+                // set the optional time
                 if( timeCreation.CompareTo( m_dateEpoch ) != 0 )
                     record.CreationTime = timeCreation ;
 
@@ -289,6 +289,9 @@ namespace CSharp
             m_strException = "" ;
             try
             {
+                // wait for the uploads in flight, an earlier update of the catalogue among them, so that it is found and replaced in order
+                AwaitCompletion( ) ;
+
                 SqlQuerySpec querySpec = new SqlQuerySpec( "SELECT * FROM Record r WHERE r.VolumeId=@VolumeId AND r.RecordType='VolumeCatalogue'",
                                                            new SqlParameterCollection( new SqlParameter[] { new SqlParameter( "@VolumeId", m_strVolumeId ) } ) ) ;
                 IQueryable<Document> queryCatalogue = m_client.CreateDocumentQuery<Document>( m_uriCollection, querySpec ) ;
@@ -355,7 +358,7 @@ namespace CSharp
                 FeedOptions options = new FeedOptions( )
                 {
                     MaxDegreeOfParallelism = 1,                                 // number of parallel operations (0=runtime default, 1=disable)
-                    MaxBufferedItemCount = m_nTransferBatchSize,                // max items in a batch (determines number of continuations)
+                    MaxItemCount = m_nTransferBatchSize,                        // max items in a batch (determines number of continuations)
                     EnableCrossPartitionQuery = false                           // disable to specify a single partition
                 } ;
 
@@ -592,9 +595,9 @@ namespace CSharp
             // wait for the next task (or already completed task) to complete
             Task.WhenAny( m_listTasks ).Wait( ) ;
 
-            // sort the task list: faulted tasks first, then completed tasks, then running tasks
-            m_listTasks.Sort( ( x, y ) => x.Status == TaskStatus.Faulted && y.Status != TaskStatus.Faulted ? -1 :
-                             (x.Status != TaskStatus.Faulted && y.Status == TaskStatus.Faulted ?  1 :
+            // sort the task list: faulted or canceled tasks first, then completed tasks, then running tasks
+            m_listTasks.Sort( ( x, y ) => ( x.IsFaulted || x.IsCanceled ) && !( y.IsFaulted || y.IsCanceled ) ? -1 :
+                             (!( x.IsFaulted || x.IsCanceled ) && ( y.IsFaulted || y.IsCanceled ) ?  1 :
                              (x.Status == TaskStatus.RanToCompletion && y.Status != TaskStatus.RanToCompletion ? -1 :
                              (x.Status != TaskStatus.RanToCompletion && y.Status == TaskStatus.RanToCompletion ?  1 : 0)))) ;
 
@@ -604,8 +607,8 @@ namespace CSharp
             {
                 Task<ResourceResponse<Document>> task = enumerator.Current ;
 
-                // remove faulted tasks and report their exceptions
-                if( task.Status == TaskStatus.Faulted )
+                // remove faulted or canceled tasks and report their exceptions
+                if( task.IsFaulted || task.IsCanceled )
                 {
                     try
                     {

@@ -43,7 +43,7 @@ namespace Microsoft.Azure.Documents.Client
     public class FeedOptions
     {
         public int                                      MaxDegreeOfParallelism { get ; set ; }
-        public int                                      MaxBufferedItemCount { get ; set ; }
+        public int                                      MaxItemCount { get ; set ; }
         public bool                                     EnableCrossPartitionQuery { get ; set ; }
         public string                                   RequestContinuation { get ; set ; }
     }
@@ -163,10 +163,10 @@ namespace Microsoft.Azure.Documents.Client
         }
 
 
-        // a query whose results are read in pages of MaxBufferedItemCount
+        // a query whose results are read in pages of MaxItemCount
         public IQueryable<dynamic> CreateDocumentQuery( Uri uriCollection, SqlQuerySpec querySpec, FeedOptions options )
         {
-            return( CreateQuery<dynamic>( uriCollection, querySpec, options.MaxBufferedItemCount ) ) ;
+            return( CreateQuery<dynamic>( uriCollection, querySpec, options.MaxItemCount ) ) ;
         }
 
 
