@@ -429,7 +429,7 @@ namespace CSharp
                                     {
                                         // convert the record to a Document and add the record to the results
                                         Document document = ( Document )dRecord ;
-                                        m_listRecords.Add( ( ( object )document ).ToString( ) ) ;
+                                        m_listRecords.Add( document.ToString( ) ) ;
                                     }
 
                                     // update the continuation for this partition key range to point to the end of this batch
@@ -536,7 +536,7 @@ namespace CSharp
                     {
                         // convert the record to a Document
                         Document document = ( Document )dRecord ;
-                        m_listRecords.Add( ( ( object )document ).ToString( ) ) ;
+                        m_listRecords.Add( document.ToString( ) ) ;
                     }
                 }
                 else
