@@ -331,8 +331,8 @@ namespace CSharp
             {
                 SqlQuerySpec querySpec = new SqlQuerySpec( "SELECT VALUE r.BlockNumber FROM Record r WHERE r.VolumeId=@VolumeId AND r.RecordType='VolumeCatalogue'",
                                                            new SqlParameterCollection( new SqlParameter[] { new SqlParameter( "@VolumeId", m_strVolumeId ) } ) ) ;
-                IQueryable<UInt64> document = m_client.CreateDocumentQuery<UInt64>( m_uriCollection, querySpec ) ;
-                bnMax = document.AsEnumerable( ).FirstOrDefault( ) ;
+                IQueryable<UInt64> queryBlockNumber = m_client.CreateDocumentQuery<UInt64>( m_uriCollection, querySpec ) ;
+                bnMax = queryBlockNumber.AsEnumerable( ).FirstOrDefault( ) ;
             }
             catch( Exception ex )
             {
