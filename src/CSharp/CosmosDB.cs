@@ -350,9 +350,8 @@ namespace CSharp
             m_strException = "" ;
             try
             {
-                SqlQuerySpec querySpec ;
-                querySpec = new SqlQuerySpec( "SELECT * FROM Record r WHERE r.VolumeId=@VolumeId AND r.BlockNumber>@BlockNumber ORDER BY r.BlockNumber",
-                                              new SqlParameterCollection( new SqlParameter[] { new SqlParameter( "@VolumeId", m_strVolumeId ), new SqlParameter( "@BlockNumber", bnBlockNumber ) } ) ) ;
+                SqlQuerySpec querySpec = new SqlQuerySpec( "SELECT * FROM Record r WHERE r.VolumeId=@VolumeId AND r.BlockNumber>@BlockNumber ORDER BY r.BlockNumber",
+                                                           new SqlParameterCollection( new SqlParameter[] { new SqlParameter( "@VolumeId", m_strVolumeId ), new SqlParameter( "@BlockNumber", bnBlockNumber ) } ) ) ;
 
                 // create a query from a single partition (volume)
                 FeedOptions options = new FeedOptions( )
