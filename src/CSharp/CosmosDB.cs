@@ -640,7 +640,7 @@ namespace CSharp
 
 
         // handle an exception
-        private int HandleException( Exception ex )
+        private void HandleException( Exception ex )
         {
             // we must throw this exception since otherwise it would be unhandled (we cannot return from DocumentClient constructor anyway)
             if( ex.InnerException != null )
